@@ -1,7 +1,7 @@
 namespace BFDownloader {
     public class Program {
         [System.STAThread]
-        public static void main(string[] args) {
+        public static void Main(string[] args) {
             // Forces the J# runtime's static setup to run before any form exists, so J#-based code
             // works once the window opens.
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(com.ms.vjsharp.lang.ObjectImpl).TypeHandle);
