@@ -1,0 +1,25 @@
+#!/usr/bin/env python3
+"""Stand-in for the download server and its file server: answers each client on TCP 8001 of 127.0.0.1
+with the file server's base address once it has read the client's version line, and serves a folder
+of map files (<map>/Info/..., <map>/server.zip, <map>/client.zip) over HTTP on 127.0.0.1.
+Usage: bfdlserver.py FOLDER [HTTP_PORT]"""
+import functools
+import http.server
+import socket
+import sys
+import threading
+
+folder = sys.argv[1]
+http_port = int(sys.argv[2]) if len(sys.argv) > 2 else 8080
+handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=folder)
+files = http.server.ThreadingHTTPServer(("127.0.0.1", http_port), handler)
+threading.Thread(target=files.serve_forever, daemon=True).start()
+
+base_address = "http://127.0.0.1:%d/" % http_port
+server = socket.create_server(("127.0.0.1", 8001))
+print("listening on TCP 8001, files at " + base_address, flush=True)
+while True:
+    client, _ = server.accept()
+    with client:
+        client.recv(100)
+        client.sendall(base_address.encode("ascii"))
