@@ -247,7 +247,7 @@ namespace BFDownloader.Tests
         public void EmptyFileKeepsProgressAndTimeLeftInRange()
         {
             StartGameServer("Test_Map");
-            StartDownloadServer("Test_Map", "client.zip");
+            StartDownloadServer("Test_Map");
             File.WriteAllText(Path.Combine(files, "Test_Map", "client.zip"), "");
             Open();
             Connect("127.0.0.1");
