@@ -124,7 +124,7 @@ namespace BFDownloader
             Client = new System.Net.WebClient();
             InitializeComponent();
             int len = args.Length;
-            if (len > 1)
+            if (len > 5)
             {
                 IP = args[3];
                 port = args[5];
@@ -452,6 +452,7 @@ namespace BFDownloader
         public virtual void anslutOchLaddaNer(string IP)
         {
             this.filerNerladdade = 0;
+            this.clientNerladdad = false;
             this.button_join.Enabled = false;
             label_statuslog.Text = "*Connecting to server: " + IP + ":" + port + "\n";
             if (getMapName(IP) == true)
@@ -506,19 +507,21 @@ namespace BFDownloader
                 startinfo.RedirectStandardOutput = true;
                 Process proc = null;
                 proc = Process.Start(startinfo);
-                proc.WaitForExit();
                 int lines = 0;
                 string[] temparray = new string[300];
                 string temp = null;
                 for (; ; )
                 {
                     lines++;
+                    if (lines == temparray.Length)
+                        Array.Resize(ref temparray, temparray.Length * 2);
                     temparray[lines] = proc.StandardOutput.ReadLine();
                     if (temparray[lines] == null)
                         break;
                     if (temparray[lines].EndsWith("</map>"))
                         temp = temparray[lines];
                 }
+                proc.WaitForExit();
                 if (temp != null)
                 {
                     temp = temp.Trim();
@@ -552,18 +555,22 @@ namespace BFDownloader
             catch (Win32Exception ex)
             {
                 label_statuslog.Text = label_statuslog.Text + "*ERROR: Could not find qStat\n";
+                button_connect.Enabled = true;
+                button_join.Enabled = true;
+                textBox_IP.ReadOnly = false;
+                textBox_port.ReadOnly = false;
                 return false;
             }
         }
 
         public virtual bool connectToBfdlServer(string IP_nr)
         {
+            TcpClient tcpsocket = new TcpClient();
             try
             {
                 label_statuslog.Text = label_statuslog.Text + "*Connecting to BFDL-server...";
-                TcpClient tcpsocket = new TcpClient();
-                tcpsocket.ReceiveTimeout = 3;
-                tcpsocket.SendTimeout = 3;
+                tcpsocket.ReceiveTimeout = 3000;
+                tcpsocket.SendTimeout = 3000;
                 tcpsocket.Connect(IP_nr, 8001);
                 label_statuslog.Text = label_statuslog.Text + "Connected.\n";
                 string bfdlversion = "BFDL version 0.1";
@@ -594,6 +601,10 @@ namespace BFDownloader
             {
                 label_statuslog.Text = label_statuslog.Text + "\n*Error: IO-ERROR";
                 return false;
+            }
+            finally
+            {
+                tcpsocket.Close();
             }
         }
 
@@ -642,6 +653,13 @@ namespace BFDownloader
 
         public virtual void file_Done(object sender, System.ComponentModel.AsyncCompletedEventArgs ee)
         {
+            if (ee.Error != null)
+            {
+                timer1.Stop();
+                label_statuslog.Text = label_statuslog.Text + " ERROR! - " + ee.Error.Message + "\n";
+                bytFilAttLaddaNer();
+                return;
+            }
             visaStorlekOchHastighet();
             label_statuslog.Text = label_statuslog.Text + " DONE! - " + this.filStorlekLocalAvrundat + "mb in " + nerladdadTid + "sec (" + this.nerladdningsHastighetAvrundat + "kb/s)\n";
             this.totalFilstorlek = this.totalFilstorlek + System.Decimal.ToDouble(filStorlekLocalAvrundat);
@@ -766,7 +784,8 @@ namespace BFDownloader
             this.nerladdningsHastighetAvrundat = System.Decimal.Round(this.nerladdningsHastighetAvrundat, 0);
             this.label_hastighet.Text = "Avg. DL-speed: " + this.nerladdningsHastighetAvrundat + "kb/s";
             procent = Utilities.doubleToInt(localFileSize / (double)filStorlekHTTP * 100);
-            progressBar1.Value = procent;
+            if (this.filStorlekHTTP >= 0)
+                progressBar1.Value = procent;
         }
 
         private void button_connect_Click(object sender, System.EventArgs e)

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -15,6 +19,7 @@ namespace BFDownloader.Tests
         readonly string game = Path.Combine(Path.GetTempPath(), "bfdl-test-" + Guid.NewGuid().ToString("N"));
         readonly string files;
         Process gameServer, downloadServer;
+        readonly List<TcpListener> listeners = new List<TcpListener>();
         BFDownloader form;
 
         static BFDownloaderTests()
@@ -36,8 +41,10 @@ namespace BFDownloader.Tests
             if (form != null)
                 form.Dispose();
             Application.DoEvents();
-            foreach (Process p in new[] { gameServer, downloadServer })
-                if (p != null) { p.Kill(); p.WaitForExit(); }
+            Stop(gameServer);
+            Stop(downloadServer);
+            foreach (TcpListener l in listeners)
+                l.Stop();
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(game, true);
         }
@@ -48,6 +55,11 @@ namespace BFDownloader.Tests
             while (!Directory.Exists(Path.Combine(d.FullName, "stubs")))
                 d = d.Parent;
             return Path.Combine(d.FullName, "stubs");
+        }
+
+        static void Stop(Process p)
+        {
+            if (p != null) { p.Kill(); p.WaitForExit(); }
         }
 
         static Process Start(string program, string arguments)
@@ -79,14 +91,15 @@ namespace BFDownloader.Tests
             gameServer = StartStandIn("gameserver.py", "\"" + map + "\"");
         }
 
-        // Serves the eight files of the map, each holding its own name, but those left out.
+        // Serves the eight files of the map, each holding its own name, but those left out;
+        // the download server answers after 50 ms, as across a network.
         void StartDownloadServer(string map, params string[] leftOut)
         {
             Directory.CreateDirectory(Path.Combine(files, map, "Info"));
             foreach (string f in ServedFiles(map))
                 if (Array.IndexOf(leftOut, Path.GetFileName(f)) < 0)
                     File.WriteAllText(Path.Combine(files, f), "file " + f);
-            downloadServer = StartStandIn("bfdlserver.py", "\"" + files + "\" 18080");
+            downloadServer = StartStandIn("bfdlserver.py", "\"" + files + "\" 18080 0.05");
         }
 
         static string[] ServedFiles(string map)
@@ -100,6 +113,33 @@ namespace BFDownloader.Tests
         static string Installed(string served)
         {
             return "mods\\bf2\\levels\\" + served.Replace('/', '\\');
+        }
+
+        // Answers each connection to the port with the text, then drops it.
+        void Answer(int port, string text)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            listeners.Add(listener);
+            new Thread(() =>
+            {
+                try
+                {
+                    for (; ; )
+                        using (TcpClient client = listener.AcceptTcpClient())
+                        {
+                            client.GetStream().Read(new byte[1000], 0, 1000);
+                            client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+                            Thread.Sleep(100);
+                            client.Client.LingerState = new LingerOption(true, 0);
+                            client.Client.Close();
+                        }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
         }
 
         T Find<T>(string name) where T : Control
@@ -152,6 +192,9 @@ namespace BFDownloader.Tests
             Assert.False(Find<TextBox>("textBox_IP").ReadOnly);
             Assert.False(Find<TextBox>("textBox_port").ReadOnly);
             Assert.True(Find<Button>("button_connect").Enabled);
+            form.Dispose();
+            Open("+restart", "1");
+            Assert.Equal("*No parameters received, please enter IP manually\n", Status);
         }
 
         [Fact]
@@ -190,6 +233,12 @@ namespace BFDownloader.Tests
             Assert.DoesNotContain("downloading", Status);
             Assert.False(Directory.Exists("mods\\bf2\\levels\\Test_Map\\Info"));
             Assert.Equal("+restart 1 +joinServer 127.0.0.1 +port 16567\n", GameStarts());
+            // A query tool whose output is more than a pipe holds.
+            File.WriteAllText("qstat.txt", new string(' ', 100000) + "\n<map>Test_Map</map>\n");
+            File.WriteAllText("qstat.exe", "#!/bin/sh\ntimeout 5 cat qstat.txt\n");
+            Run("chmod", "+x qstat.exe");
+            Connect("127.0.0.1");
+            Assert.Contains("*Mapname: Test_Map\n*You already have this map.", Status);
         }
 
         [Fact]
@@ -241,6 +290,27 @@ namespace BFDownloader.Tests
             Assert.True(File.Exists(Installed("Test_Map/Info/gpm_cq_64_menuMap.png")));
             Assert.True(File.Exists(Installed("Test_Map/server.zip")));
             Assert.Equal("", GameStarts());
+        }
+
+        [Fact]
+        public void DroppedDownloadIsAnErrorAfterAMapThatWasDownloaded()
+        {
+            StartGameServer("Test_Map");
+            StartDownloadServer("Test_Map");
+            Open();
+            Connect("127.0.0.1");
+            WaitFor("*All files downloaded");
+            Stop(gameServer);
+            Stop(downloadServer);
+            downloadServer = null;
+            // The next map comes from a file server whose connection drops in the middle of each file.
+            StartGameServer("Other_Map");
+            Answer(8001, "http://127.0.0.1:18081/");
+            Answer(18081, "HTTP/1.0 200 OK\r\nContent-Length: 100\r\n\r\nfirst bytes");
+            Connect("127.0.0.1");
+            WaitFor("*ERROR: All files could not be found. Map is not downloaded!");
+            Assert.Contains("*Downloading client.zip ERROR! - ", Status);
+            Assert.DoesNotContain("DONE!", Status);
         }
 
         [Fact]
