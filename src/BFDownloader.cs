@@ -772,8 +772,8 @@ namespace BFDownloader
         public virtual void visaStorlekOchHastighet()
         {
             this.fi1 = new System.IO.FileInfo(this.dir + this.filnamn);
-            double localFileSize = (double)this.fi1.Length;
-            double diff = (double)this.filStorlekHTTP - localFileSize;
+            double localFileSize = this.fi1.Length;
+            double diff = this.filStorlekHTTP - localFileSize;
             this.filStorlekLocalAvrundat = new Decimal(localFileSize / 1000000);
             this.filStorlekLocalAvrundat = System.Decimal.Round(this.filStorlekLocalAvrundat, 2);
             this.label_mbNerladdat.Text = "Downloaded: " + this.filStorlekLocalAvrundat + "mb";
@@ -783,7 +783,7 @@ namespace BFDownloader
             this.nerladdningsHastighetAvrundat = new Decimal(nerladdningsHastighet);
             this.nerladdningsHastighetAvrundat = System.Decimal.Round(this.nerladdningsHastighetAvrundat, 0);
             this.label_hastighet.Text = "Avg. DL-speed: " + this.nerladdningsHastighetAvrundat + "kb/s";
-            procent = Utilities.doubleToInt(localFileSize / (double)filStorlekHTTP * 100);
+            procent = Utilities.doubleToInt(localFileSize / filStorlekHTTP * 100);
             if (this.filStorlekHTTP >= 0)
                 progressBar1.Value = procent;
         }

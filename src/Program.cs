@@ -6,7 +6,7 @@ namespace BFDownloader {
             // works once the window opens.
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(com.ms.vjsharp.lang.ObjectImpl).TypeHandle);
             System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.Run((System.Windows.Forms.Form)new BFDownloader(args));
+            System.Windows.Forms.Application.Run(new BFDownloader(args));
             // Runs only after the main window closes and Run returns, releasing the J# runtime
             // support.
             com.ms.vjsharp.util.Utilities.cleanupAfterMainReturns();
