@@ -123,8 +123,7 @@ namespace BFDownloader
             downloadAdress = null;
             Client = new System.Net.WebClient();
             InitializeComponent();
-            int len = args.Length;
-            if (len > 5)
+            if (args.Length > 5)
             {
                 IP = args[3];
                 port = args[5];
@@ -505,8 +504,7 @@ namespace BFDownloader
                 ProcessStartInfo startinfo = new ProcessStartInfo(processpath, processargument);
                 startinfo.UseShellExecute = false;
                 startinfo.RedirectStandardOutput = true;
-                Process proc = null;
-                proc = Process.Start(startinfo);
+                Process proc = Process.Start(startinfo);
                 int lines = 0;
                 string[] temparray = new string[300];
                 string temp = null;

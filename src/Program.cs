@@ -11,7 +11,5 @@ namespace BFDownloader {
             // support.
             com.ms.vjsharp.util.Utilities.cleanupAfterMainReturns();
         }
-        public Program() {
-        }
     }
 }
