@@ -573,7 +573,7 @@ namespace BFDownloader
                 label_statuslog.Text = label_statuslog.Text + "Connected.\n";
                 string bfdlversion = "BFDL version 0.1";
                 byte[] temparray = new byte[100];
-                char[] streader = new char[100];
+                char[] chars = new char[100];
                 Stream ns = tcpsocket.GetStream();
                 ASCIIEncoding asen = new ASCIIEncoding();
                 byte[] ba = asen.GetBytes(bfdlversion);
@@ -581,9 +581,9 @@ namespace BFDownloader
                 label_statuslog.Text = label_statuslog.Text + "*Receiving adress to fileserver...";
                 int numberOfBytesRead = ns.Read(temparray, 0, 100);
                 for (int i = 0; i < numberOfBytesRead; i++)
-                    streader[i] = System.Convert.ToChar(temparray[i]);
+                    chars[i] = System.Convert.ToChar(temparray[i]);
                 tcpsocket.Close();
-                downloadAdress = new String(streader, 0, numberOfBytesRead);
+                downloadAdress = new String(chars, 0, numberOfBytesRead);
                 if (downloadAdress.EndsWith("/"))
                     return true;
                 else
@@ -644,17 +644,17 @@ namespace BFDownloader
             resp.Close();
         }
 
-        public virtual void file_Progress(object sender, System.Net.DownloadProgressChangedEventArgs eee)
+        public virtual void file_Progress(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
             visaStorlekOchHastighet();
         }
 
-        public virtual void file_Done(object sender, System.ComponentModel.AsyncCompletedEventArgs ee)
+        public virtual void file_Done(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if (ee.Error != null)
+            if (e.Error != null)
             {
                 timer1.Stop();
-                label_statuslog.Text = label_statuslog.Text + " ERROR! - " + ee.Error.Message + "\n";
+                label_statuslog.Text = label_statuslog.Text + " ERROR! - " + e.Error.Message + "\n";
                 bytFilAttLaddaNer();
                 return;
             }
